@@ -41,6 +41,7 @@ namespace GarreMex.Payment.VRPay
         public string EntityIDSEPA = null;
         public string EntityIDGiropay = null;
         public string SecretKey = "<SecretKey>";
+        public string ServerUrl = null;
         public bool TestMode = false;
         public bool Active = false;
         public override string ToString()
@@ -61,7 +62,7 @@ namespace GarreMex.Payment.VRPay
             }
         }
         [JsonIgnore]
-        public string BaseUrl => TestMode ? "https://test.vr-pay-ecommerce.de" : "https://vr-pay-ecommerce.de";
+        public string BaseUrl => ServerUrl ?? (TestMode ? "https://test.vr-pay-ecommerce.de" : "https://vr-pay-ecommerce.de");
     }
 
     public class Gateway: IGateway
@@ -98,7 +99,7 @@ namespace GarreMex.Payment.VRPay
             var info = paymentRequest.Info;
             var entityid = GetEntityIDForPaymentMethod(info.PaymentMethod);
             var requestBody = $"entityId={entityid}"
-                            + $"&amount={info.Amount.ToString("N2", CultureInfo.InvariantCulture)}"
+                            + $"&amount={info.Amount.ToString("F2", CultureInfo.InvariantCulture)}"
                             + "&currency=EUR"
                             + "&paymentType=DB"
                             + $"&merchantTransactionId={paymentRequest.IdPayment}";
@@ -327,6 +328,7 @@ namespace GarreMex.Payment.VRPay
                     EntityIDGiropay = opt["EntityIDGiropay"],
                     EntityIDSEPA = opt["EntityIDSEPA"],
                     SecretKey = opt["SecretKey"],
+                    ServerUrl = opt["ServerUrl"],
                     Active = true,
                     TestMode = testOnly
                 };
