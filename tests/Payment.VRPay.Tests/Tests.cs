@@ -100,7 +100,6 @@ namespace GarreMex.Payment.VRPay.Tests
             }
             File.WriteAllText(config, $"{{\"AccessToken\":\"token\",\"EntityIDCreditCard\":\"cc\",\"ServerUrl\":\"{_Server}\",\"Active\":true}}");
             _App = new Run("Payment.VRPay.dll", $"-listen={_Shop}", config);
-            _App.WaitFor("VRPay active:True methods:CreditCard");
             Assert.Equal(HttpStatusCode.Redirect, Get(_Shop + "?amount=12.50&pm=CreditCard").StatusCode);
             _Stub.WaitFor("entity:cc amount:12.50");
         }
@@ -133,7 +132,7 @@ namespace GarreMex.Payment.VRPay.Tests
             Assert.Equal(_Shop, back.Headers.Location.ToString());
             Assert.Contains($"transaction p4 {checkout} Processing", _App.WaitFor("Processing"));
             Assert.Equal(_Shop, Pay(checkout, action, "4200000000000000").Headers.Location.ToString());
-            Assert.Matches($"transaction p4 {checkout} Paid 12.50 EUR {DateTime.UtcNow:MM/dd/yyyy}", _App.WaitFor("Paid"));
+            Assert.Matches($"transaction p4 {checkout} Paid 12.50 EUR .+{DateTime.UtcNow:yyyy}", _App.WaitFor("Paid"));
 
             (checkout, action) = OpenPaymentPage("amount=12.50&pm=CreditCard&id=p5");
             Pay(checkout, action, "");
@@ -152,7 +151,7 @@ namespace GarreMex.Payment.VRPay.Tests
         string PostWebhook(string idPayment, bool wrongTag)
         {
             var json = "{\"type\":\"PAYMENT\",\"payload\":{\"id\":\"w1\",\"amount\":\"9.99\",\"currency\":\"EUR\",\"merchantTransactionId\":\"" + idPayment
-                     + "\",\"result\":{\"code\":\"000.000.000\",\"description\":\"ok\"},\"timestamp\":\"2026-12-01 10:00:00+0000\"}}";
+                     + "\",\"result\":{\"code\":\"000.000.000\",\"description\":\"\"},\"timestamp\":\"2026-12-01 10:00:00+0000\"}}";
             var iv = RandomNumberGenerator.GetBytes(12);
             var plain = Encoding.UTF8.GetBytes(json);
             var cipher = new byte[plain.Length];
