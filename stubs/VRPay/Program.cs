@@ -69,7 +69,7 @@ namespace VRPayStub
                 response.Redirect(back + (back.Contains('?') ? "&" : "?") + $"id={checkout.id}&resourcePath={HttpUtility.UrlEncode($"/v1/checkouts/{checkout.id}/payment")}");
                 return;
             }
-            if (request.Headers["Authorization"]?.StartsWith("Bearer ") != true || request.Headers["Authorization"].Length <= 7)
+            if (!Regex.IsMatch(request.Headers["Authorization"] ?? "", "^Bearer ."))
             {
                 Refuse(response, 401, "800.900.300", "invalid authentication information");
             }
