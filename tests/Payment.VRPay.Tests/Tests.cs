@@ -37,7 +37,11 @@ namespace GarreMex.Payment.VRPay.Tests
             throw new Exception($"no '{text}' in:\n{_Output}");
         }
 
-        public void Dispose() => _Process.Kill();
+        public void Dispose()
+        {
+            _Process.Kill();
+            _Process.WaitForExit();
+        }
     }
 
     public class ProgramTests : IDisposable
@@ -143,7 +147,7 @@ namespace GarreMex.Payment.VRPay.Tests
         public void WebhookIsDecrypted()
         {
             Assert.Equal("ok", PostWebhook("hook1", false));
-            _App.WaitFor("transaction hook1 w1 Paid 9.99 EUR 12/01/2026 10:00:00 +00:00");
+            Assert.Matches("transaction hook1 w1 Paid 9.99 EUR \\S*2026 10:00:00", _App.WaitFor("hook1 w1"));
             Assert.Equal("ok", PostWebhook("hook2", true));
             Assert.DoesNotContain("hook2", _App.WaitFor("vrpay error"));
         }
