@@ -8,6 +8,8 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Text;
+using System.Text.RegularExpressions;
+using System.Web;
 using System.Diagnostics;
 
 namespace GarreMex.Payment.VRPay
@@ -151,6 +153,10 @@ namespace GarreMex.Payment.VRPay
                 entityid = Config.Default.EntityIDCreditCard;
             }
 
+            if (!Regex.IsMatch(resourcePath, @"^/v1/checkouts/\w[\w.-]*/payment$"))
+            {
+                throw new Exception("vrpay unexpected resource path " + resourcePath);
+            }
             var url = (Config.Default.BaseUrl) + resourcePath
                     + "?entityId=" + entityid;
             Trace.WriteLine("vrpay get status from server " + url);
@@ -303,9 +309,9 @@ namespace GarreMex.Payment.VRPay
             };
 
             return Tools.GetFormPage(
-                     $@"<script>var wpwlOptions = {{style:""card"", locale:""{(string.IsNullOrEmpty(lang) ? GetLanguageString(Languages.ENG) : lang)}""}} </script>"
-                   + $"<script async src=\"{Config.Default.BaseUrl}/v1/paymentWidgets.js?checkoutId={checkoutID}\"></script>"
-                   + $"<form action=\"{returnUrl}\" class=\"paymentWidgets\" data-brands=\"{paymentMGateways}\"></form>");
+                     $@"<script>var wpwlOptions = {{style:""card"", locale:""{HttpUtility.JavaScriptStringEncode(string.IsNullOrEmpty(lang) ? GetLanguageString(Languages.ENG) : lang)}""}} </script>"
+                   + $"<script async src=\"{Config.Default.BaseUrl}/v1/paymentWidgets.js?checkoutId={WebUtility.UrlEncode(checkoutID)}\"></script>"
+                   + $"<form action=\"{WebUtility.HtmlEncode(returnUrl)}\" class=\"paymentWidgets\" data-brands=\"{paymentMGateways}\"></form>");
 
         }
         public Action<TransactionInfo> OnTransaction { private get; set; }

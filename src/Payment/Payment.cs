@@ -82,11 +82,12 @@ namespace GarreMex.Payment
             return $"{request.CallbackUrl}?{Base64ReturnUrlParam}={WebUtility.UrlEncode(base64)}";
         }
 
-        // null where the request has no return url (a webhook call)
+        // null where the request has no return url (a webhook call), or one to another host than the callback's
         public static HttpResponse ForwardToBase64ReturnUrlParameter(HttpRequest request)
         {
             var base64 = request[Base64ReturnUrlParam];
-            return base64 == null ? null : HttpResponse.Redirect(Encoding.UTF8.GetString(Convert.FromBase64String(base64)));
+            var url = base64 == null ? null : Encoding.UTF8.GetString(Convert.FromBase64String(base64));
+            return Uri.TryCreate(url, UriKind.Absolute, out var uri) && uri.Authority == request.GetHeaderVal("Host") ? HttpResponse.Redirect(url) : null;
         }
     }
 }

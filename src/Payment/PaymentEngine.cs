@@ -16,6 +16,7 @@ namespace GarreMex.Payment
             Trace.WriteLine($"{gateway} active:{gateway.Active} methods:{string.Join(",", gateway.PaymentMethods)}");
             var listener = new HttpListener();
             listener.Prefixes.Add(prefix);
+            listener.IgnoreWriteExceptions = true;
             listener.Start();
             Trace.WriteLine("listening on " + prefix);
             while (true)
@@ -29,7 +30,7 @@ namespace GarreMex.Payment
                 catch (Exception ex)
                 {
                     Trace.WriteLine("error: " + ex);
-                    response = new HttpResponse(ex.Message) { StatusCode = 500 };
+                    response = new HttpResponse(WebUtility.HtmlEncode(ex.Message)) { StatusCode = 500 };
                 }
                 response.WriteTo(context.Response);
             }

@@ -115,6 +115,7 @@ namespace GarreMex.Payment.VRPay.Tests
             Assert.Matches($"^{_Shop}callback\\?checkoutid=\\w+&returnurl=.+&lang=de&pm=Giropay$", location);
             _Stub.WaitFor("entity:gp amount:1234.50 EUR payment:p2");
             Assert.Equal(HttpStatusCode.InternalServerError, Get(_Shop + "?amount=5.00&pm=SEPA").StatusCode);
+            Assert.Contains("a&quot;b", Text(Get(_Shop + "?amount=5.00&pm=a\"b")));
             Assert.Contains("Giropay", Text(Get(_Shop)));
         }
 
@@ -126,6 +127,10 @@ namespace GarreMex.Payment.VRPay.Tests
             Assert.Contains("locale:\"fr\"", page);
             Assert.Contains($"<form action=\"{_Shop}callback?returnurl64=", page);
             Assert.Contains("data-brands=\"VISA MASTER AMEX DINERS JCB\"", page);
+            page = Text(Get($"{_Shop}callback?checkoutid=a\"b&returnurl=c\"d&lang=e\"f"));
+            Assert.Contains("checkoutId=a%22b\"", page);
+            Assert.Contains("action=\"c&quot;d\"", page);
+            Assert.Contains("locale:\"e\\\"f\"", page);
         }
 
         [Fact]
@@ -135,6 +140,8 @@ namespace GarreMex.Payment.VRPay.Tests
             var back = Get($"{action}&resourcePath=/v1/checkouts/{checkout}/payment");
             Assert.Equal(_Shop, back.Headers.Location.ToString());
             Assert.Contains($"transaction p4 {checkout} Processing", _App.WaitFor("Processing"));
+            Assert.Equal("ok", Text(Get($"{_Shop}callback?returnurl64=aHR0cDovL2V4YW1wbGUuY29tLw%3D%3D&resourcePath=/v1/paymentWidgets.js")));
+            _App.WaitFor("vrpay unexpected resource path /v1/paymentWidgets.js");
             Assert.Equal(_Shop, Pay(checkout, action, "4200000000000000").Headers.Location.ToString());
             Assert.Matches($"transaction p4 {checkout} Paid 12.50 EUR .+{DateTime.UtcNow:yyyy}", _App.WaitFor("Paid"));
 
