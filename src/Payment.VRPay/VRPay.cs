@@ -300,7 +300,7 @@ namespace GarreMex.Payment.VRPay
             // generate own form
             _ = Enum.TryParse(paymentMethod, true, out PaymentMethod pm);
 
-            var paymentMGateways = pm switch
+            var brands = pm switch
             {
                 PaymentMethod.CreditCard => "VISA MASTER AMEX DINERS JCB",
                 PaymentMethod.Giropay => "PAYDIREKT",
@@ -311,7 +311,7 @@ namespace GarreMex.Payment.VRPay
             return Tools.GetFormPage(
                      $@"<script>var wpwlOptions = {{style:""card"", locale:""{HttpUtility.JavaScriptStringEncode(string.IsNullOrEmpty(lang) ? GetLanguageString(Languages.ENG) : lang)}""}} </script>"
                    + $"<script async src=\"{Config.Default.BaseUrl}/v1/paymentWidgets.js?checkoutId={WebUtility.UrlEncode(checkoutID)}\"></script>"
-                   + $"<form action=\"{WebUtility.HtmlEncode(returnUrl)}\" class=\"paymentWidgets\" data-brands=\"{paymentMGateways}\"></form>");
+                   + $"<form action=\"{WebUtility.HtmlEncode(returnUrl)}\" class=\"paymentWidgets\" data-brands=\"{brands}\"></form>");
 
         }
         public Action<TransactionInfo> OnTransaction { private get; set; }
