@@ -7,6 +7,7 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Security.Cryptography;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Web;
@@ -356,11 +357,11 @@ namespace GarreMex.Payment.VRPay
             var encodedMessage = ToByteArray(content);
             var authTag = ToByteArray(atagstr);
             var decodedMessage = new byte[encodedMessage.Length];
-            using (System.Security.Cryptography.AesGcm aes = new System.Security.Cryptography.AesGcm(key))
+            using (var aes = new AesGcm(key))
             {
                 aes.Decrypt(iv, encodedMessage, authTag, decodedMessage);
             }
-            string decryptedStr = System.Text.Encoding.UTF8.GetString(decodedMessage);
+            var decryptedStr = Encoding.UTF8.GetString(decodedMessage);
             Trace.WriteLine("vrpay decrypted: " + decryptedStr);
             return decryptedStr;
         }
