@@ -50,7 +50,7 @@ namespace GarreMex.Payment.VRPay
         public override string ToString()
         {
             return AccessToken + " " + (TestMode ? "test" : "live");
-            }
+        }
 
         static Config _Default = null;
         internal static Config Default
@@ -158,7 +158,7 @@ namespace GarreMex.Payment.VRPay
             {
                 throw new Exception("vrpay unexpected resource path " + resourcePath);
             }
-            var url = (Config.Default.BaseUrl) + resourcePath
+            var url = Config.Default.BaseUrl + resourcePath
                     + "?entityId=" + entityid;
             Trace.WriteLine("vrpay get status from server " + url);
             var request = GetAuthorizedRequest(url, "GET");
@@ -368,8 +368,7 @@ namespace GarreMex.Payment.VRPay
 
         static byte[] ToByteArray(string hexString)
         {
-            int length = hexString.Length / 2;
-            byte[] buffer = new byte[length];
+            var buffer = new byte[hexString.Length / 2];
             for (int i = 0; i < buffer.Length; i++)
             {
                 buffer[i] = Convert.ToByte(hexString.Substring(i * 2, 2), 16);
