@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
@@ -88,7 +89,7 @@ namespace GarreMex.Payment.VRPay.Tests
         // pays on the stand-in's widget form, then follows its redirect back to the shop
         HttpResponseMessage Pay(string checkout, string action, string card)
         {
-            var form = new FormUrlEncodedContent(new System.Collections.Generic.Dictionary<string, string> { ["card.number"] = card, ["shopperResultUrl"] = action });
+            var form = new FormUrlEncodedContent(new Dictionary<string, string> { ["card.number"] = card, ["shopperResultUrl"] = action });
             return Get(Http.PostAsync($"{_Server}/v1/checkouts/{checkout}/payment", form).Result.Headers.Location.ToString());
         }
 
